@@ -398,9 +398,9 @@ namespace Ixbeza.IEC61131.RMI.HttpUtil
         /// <returns>Stripped path</returns>
         private string ExtractFileName(string filePath)
         {
-            // Only backslashes split the path. With none, LastIndexOf returns -1 and Substring(0)
-            // returns the whole string, so "a/b.xml" comes back unchanged.
-            int slashPos = filePath.LastIndexOf('\\');
+            // Backslashes and forward slashes both split the path. With neither, LastIndexOfAny
+            // returns -1 and Substring(0) returns the whole string.
+            int slashPos = filePath.LastIndexOfAny(new char[] { '\\', '/' });
             string strippedFileName = filePath.Substring(slashPos + 1);
 
             return strippedFileName;
