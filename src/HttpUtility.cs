@@ -72,10 +72,10 @@ namespace Ixbeza.IEC61131.RMI.HttpUtil
 
         public static string CreateNonMethodPostDataString()
         {
-            // Produces the boundary line followed by "--" and two line breaks, used as the
-            // trailing part for uploads that carry no method call.
+            // Produces boundary_ followed by "--", the closing delimiter, and two line breaks, used
+            // as the trailing part for uploads that carry no method call.
             StringBuilder data = new StringBuilder();
-            data.Append(CreateBoundaryPostDataString());
+            data.Append(boundary_);
             data.Append("--");
             data.Append(CRLF_ + CRLF_);
             return data.ToString();

@@ -351,8 +351,8 @@ namespace Ixbeza.IEC61131.RMI.HttpUtil
             {
                 requestStream.Write(bytes, 0, bytesRead);
             }
-            // The method part, or the bare trailer for user files, follows the file body, and the
-            // boundary line closes the body.
+            // The method part, or for user files the trailer that closes the body, follows the file
+            // body, and a boundary line ends the request.
             requestStream.Write(postBytes, 0, postBytes.Length);           // Method
             requestStream.Write(boundaryBytes, 0, boundaryBytes.Length);   // Ending boundary
             requestStream.Close();

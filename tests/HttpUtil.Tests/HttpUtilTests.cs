@@ -118,6 +118,8 @@ namespace Ixbeza.IEC61131.RMI.HttpUtil.Tests
             string boundary = contentType.Substring(contentType.IndexOf("boundary=") + 9);
             string form = "\r\n--" + boundary + "\r\nContent-Disposition: form-data; name=\"dir\"\r\n\r\nsetup\r\n--" + boundary + "--\r\n";
             Assert.Equal(form, Encoding.UTF8.GetString(HttpUtility.GetBoundaryBytes("dir", "setup")));
+            // A user file upload's trailer is the closing delimiter.
+            Assert.Equal("--" + boundary + "--\r\n\r\n", HttpUtility.CreateNonMethodPostDataString());
         }
 
         private void Place(string relativePath, string text)
