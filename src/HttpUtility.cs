@@ -92,7 +92,7 @@ namespace Ixbeza.IEC61131.RMI.HttpUtil
             StringBuilder dataMethodString = new StringBuilder();
 
             dataMethodString.Append(CreateBoundaryPostDataString());
-            dataMethodString.Append("Content-Disposition: form-data; name=\"method_invocation\"" + CRLF_ + CRLF_);
+            dataMethodString.Append(CONTENT_DISPOSITION_PREFIX_ + "\"method_invocation\"" + CRLF_ + CRLF_);
 
             // data[i] supplies the body for functions[i], so data must be at least as long as
             // functions. Each call becomes its own XML declaration and webPost element on one
@@ -122,7 +122,7 @@ namespace Ixbeza.IEC61131.RMI.HttpUtil
             StringBuilder dataFileString = new StringBuilder();
 
             dataFileString.Append(CreateBoundaryPostDataString());
-            dataFileString.Append("Content-Disposition: form-data; name=\"file\"; ");
+            dataFileString.Append(CONTENT_DISPOSITION_PREFIX_ + "\"file\"; ");
             // filePath goes in unchanged, and the Content-Type line is followed by the blank line
             // that separates part headers from the file bytes.
             dataFileString.Append("filename=\"" + filePath + "\"" + CRLF_);
@@ -170,7 +170,7 @@ namespace Ixbeza.IEC61131.RMI.HttpUtil
             // field header and text, then boundary_ with "--" as the closing delimiter. The {0}
             // and {1} placeholders are filled by the Format call below.
             string formItem = CRLF_ + CreateBoundaryPostDataString() +
-                "Content-Disposition: form-data; name=\"{0}\"" + CRLF_ + CRLF_ +
+                CONTENT_DISPOSITION_PREFIX_ + "\"{0}\"" + CRLF_ + CRLF_ +
                 "{1}" + CRLF_ + boundary_ + "--" + CRLF_;
 
             string contents = String.Format(formItem, controlName, controlText);
