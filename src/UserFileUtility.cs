@@ -44,17 +44,17 @@ namespace Ixbeza.IEC61131.RMI.HttpUtil
         /// These eleven names are the only ones a configuration upload accepts;
         /// InitializeDefaultFileList copies them into defaultFiles_.
         /// </summary>
-        private const String CONFIG_FILE_1_ = "axis.xml";
-        private const String CONFIG_FILE_2_ = "group.xml";
-        private const String CONFIG_FILE_3_ = "hardware.xml";
-        private const String CONFIG_FILE_4_ = "io.xml";
-        private const String CONFIG_FILE_5_ = "motion.xml";
-        private const String CONFIG_FILE_6_ = "script.xml";
-        private const String CONFIG_FILE_7_ = "servonet.xml";
-        private const String CONFIG_FILE_8_ = "userdata.xml";
-        private const String CONFIG_FILE_9_ = "www.xml";
-        private const String CONFIG_FILE_10_ = "testmove.xml";
-        private const String CONFIG_FILE_11_ = "taskdata.xml";
+        private const String AXIS_CONFIG_FILE_ = "axis.xml";
+        private const String GROUP_CONFIG_FILE_ = "group.xml";
+        private const String HARDWARE_CONFIG_FILE_ = "hardware.xml";
+        private const String IO_CONFIG_FILE_ = "io.xml";
+        private const String MOTION_CONFIG_FILE_ = "motion.xml";
+        private const String SCRIPT_CONFIG_FILE_ = "script.xml";
+        private const String SERVONET_CONFIG_FILE_ = "servonet.xml";
+        private const String USERDATA_CONFIG_FILE_ = "userdata.xml";
+        private const String WWW_CONFIG_FILE_ = "www.xml";
+        private const String TESTMOVE_CONFIG_FILE_ = "testmove.xml";
+        private const String TASKDATA_CONFIG_FILE_ = "taskdata.xml";
 
         /// <summary>
         /// Default configuration files
@@ -277,17 +277,17 @@ namespace Ixbeza.IEC61131.RMI.HttpUtil
         {
             // A new list is built on each call; defaultFiles_ is read only by IsValidFileName.
             defaultFiles_ = new List<string>();
-            defaultFiles_.Add(CONFIG_FILE_1_);
-            defaultFiles_.Add(CONFIG_FILE_2_);
-            defaultFiles_.Add(CONFIG_FILE_3_);
-            defaultFiles_.Add(CONFIG_FILE_4_);
-            defaultFiles_.Add(CONFIG_FILE_5_);
-            defaultFiles_.Add(CONFIG_FILE_6_);
-            defaultFiles_.Add(CONFIG_FILE_7_);
-            defaultFiles_.Add(CONFIG_FILE_8_);
-            defaultFiles_.Add(CONFIG_FILE_9_);
-            defaultFiles_.Add(CONFIG_FILE_10_);
-            defaultFiles_.Add(CONFIG_FILE_11_);
+            defaultFiles_.Add(AXIS_CONFIG_FILE_);
+            defaultFiles_.Add(GROUP_CONFIG_FILE_);
+            defaultFiles_.Add(HARDWARE_CONFIG_FILE_);
+            defaultFiles_.Add(IO_CONFIG_FILE_);
+            defaultFiles_.Add(MOTION_CONFIG_FILE_);
+            defaultFiles_.Add(SCRIPT_CONFIG_FILE_);
+            defaultFiles_.Add(SERVONET_CONFIG_FILE_);
+            defaultFiles_.Add(USERDATA_CONFIG_FILE_);
+            defaultFiles_.Add(WWW_CONFIG_FILE_);
+            defaultFiles_.Add(TESTMOVE_CONFIG_FILE_);
+            defaultFiles_.Add(TASKDATA_CONFIG_FILE_);
         }
 
         /// <summary>
