@@ -175,9 +175,7 @@ namespace Ixbeza.IEC61131.RMI.HttpUtil
 
             string contents = String.Format(formItem, controlName, controlText);
 
-            byte[] boundaryBytes = System.Text.Encoding.UTF8.GetBytes(contents);
-
-            return boundaryBytes;
+            return Encoding.UTF8.GetBytes(contents);
         }
     }
 }

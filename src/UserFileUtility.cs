@@ -337,8 +337,7 @@ namespace Ixbeza.IEC61131.RMI.HttpUtil
             // ContentLength must equal exactly the bytes written below, which are these four
             // pieces in this order; changing any piece without updating this sum breaks the
             // request.
-            long byteTotal = dataBytes.Length + stream.Length + postBytes.Length + boundaryBytes.Length;
-            request.ContentLength = byteTotal;
+            request.ContentLength = dataBytes.Length + stream.Length + postBytes.Length + boundaryBytes.Length;
 
             // Write first (XML) data before the file body data
             Stream requestStream = request.GetRequestStream();
@@ -360,8 +359,8 @@ namespace Ixbeza.IEC61131.RMI.HttpUtil
 
             // GetResponse throws a WebException for a failed connection or an error status, which
             // the int overloads turn into a code.
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-           //                      Acquire the response stream.
+            WebResponse response = request.GetResponse();
+            // Acquire the response stream.
             StreamReader reader = new StreamReader(response.GetResponseStream());
 
             // The response body is read and discarded, so a completed upload always returns an
@@ -401,9 +400,7 @@ namespace Ixbeza.IEC61131.RMI.HttpUtil
             // Backslashes and forward slashes both split the path. With neither, LastIndexOfAny
             // returns -1 and Substring(0) returns the whole string.
             int slashPos = filePath.LastIndexOfAny(new char[] { '\\', '/' });
-            string strippedFileName = filePath.Substring(slashPos + 1);
-
-            return strippedFileName;
+            return filePath.Substring(slashPos + 1);
         }
 
         /// <summary>
